@@ -90,10 +90,10 @@ namespace GalriLin
             if (_source != null) return _source;
             // Reuses the bundle if Adventure Backpacks already loaded it, since loading the same
             // bundle a second time fails.
-            var loaded = Resources.FindObjectsOfTypeAll<AssetBundle>().FirstOrDefault(bundle => bundle.name == "backpack_mistlands");
+            var loaded = Resources.FindObjectsOfTypeAll<AssetBundle>().FirstOrDefault(bundle => bundle.name == GamePrefabs.SourceBundle);
             if (loaded == null)
             {
-                using (var stream = typeof(ABAPI).Assembly.GetManifestResourceStream("AdventureBackpacks.Assets.Bundles.backpack_mistlands"))
+                using (var stream = typeof(ABAPI).Assembly.GetManifestResourceStream(GamePrefabs.SourceBundleResource))
                 {
                     if (stream == null)
                     {
@@ -115,7 +115,7 @@ namespace GalriLin
             }
 
             // A missing prefab leaves _source null, so the next call tries again.
-            _source = loaded.LoadAsset<GameObject>("BackpackMistlands");
+            _source = loaded.LoadAsset<GameObject>(GamePrefabs.SourcePrefab);
             if (_source == null) _logger.LogError("Asset bundle backpack_mistlands has no prefab BackpackMistlands.");
             return _source;
         }

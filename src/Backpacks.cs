@@ -43,18 +43,18 @@ namespace GalriLin
             SizeByQuality = new[] { new Vector2(6, 4), new Vector2(7, 4), new Vector2(8, 4), new Vector2(8, 5) },
             DamageModifiers = new[] { new HitData.DamageModPair { m_type = HitData.DamageType.Fire, m_modifier = HitData.DamageModifier.Resistant } },
             Tint = new Color(1f, 0.55f, 0.45f),
-            Station = "blackforge",
+            Station = GamePrefabs.BlackForge,
             StationLevel = 3,
             MaxStationLevel = 4,
-            Recipe = new[] { new RecipeIngredient("CapeAsh", 1), new RecipeIngredient("AskHide", 5), new RecipeIngredient("FlametalNew", 10) },
-            Upgrade = new[] { new RecipeIngredient("AskHide", 4), new RecipeIngredient("FlametalNew", 2), new RecipeIngredient("CharredBone", 5) },
-            Upgrader = new[] { new RecipeIngredient("Upgrader6Armor", 1) },
+            Recipe = new[] { new RecipeIngredient(GamePrefabs.CapeAsh, 1), new RecipeIngredient(GamePrefabs.AskHide, 5), new RecipeIngredient(GamePrefabs.FlametalNew, 10) },
+            Upgrade = new[] { new RecipeIngredient(GamePrefabs.AskHide, 4), new RecipeIngredient(GamePrefabs.FlametalNew, 2), new RecipeIngredient(GamePrefabs.CharredBone, 5) },
+            Upgrader = new[] { new RecipeIngredient(GamePrefabs.Upgrader6Armor, 1) },
             Drops = new DropTarget[]
             {
-                new DropTarget("Charred_Melee", MobDropChance),
-                new DropTarget("Charred_Archer", MobDropChance),
-                new DropTarget("Charred_Mage", MobDropChance),
-                new DropTarget("Fader", BossDropChance)
+                new DropTarget(GamePrefabs.CharredMelee, MobDropChance),
+                new DropTarget(GamePrefabs.CharredArcher, MobDropChance),
+                new DropTarget(GamePrefabs.CharredMage, MobDropChance),
+                new DropTarget(GamePrefabs.Fader, BossDropChance)
             }
         };
 
@@ -69,18 +69,18 @@ namespace GalriLin
             SizeByQuality = new[] { new Vector2(7, 4), new Vector2(8, 4), new Vector2(8, 5), new Vector2(8, 6) },
             DamageModifiers = new[] { new HitData.DamageModPair { m_type = HitData.DamageType.Frost, m_modifier = HitData.DamageModifier.VeryResistant } },
             Tint = new Color(0.6f, 0.8f, 1f),
-            Station = "blackforge",
+            Station = GamePrefabs.BlackForge,
             StationLevel = 4,
             MaxStationLevel = 5,
-            Recipe = new[] { new RecipeIngredient("CapeDeepNorth", 1), new RecipeIngredient("MooseHide", 5), new RecipeIngredient("Gold", 10) },
-            Upgrade = new[] { new RecipeIngredient("MooseHide", 4), new RecipeIngredient("Gold", 2), new RecipeIngredient("SealHide", 5) },
-            Upgrader = new[] { new RecipeIngredient("Upgrader7Armor", 1) },
+            Recipe = new[] { new RecipeIngredient(GamePrefabs.CapeDeepNorth, 1), new RecipeIngredient(GamePrefabs.MooseHide, 5), new RecipeIngredient(GamePrefabs.Gold, 10) },
+            Upgrade = new[] { new RecipeIngredient(GamePrefabs.MooseHide, 4), new RecipeIngredient(GamePrefabs.Gold, 2), new RecipeIngredient(GamePrefabs.SealHide, 5) },
+            Upgrader = new[] { new RecipeIngredient(GamePrefabs.Upgrader7Armor, 1) },
             Drops = new DropTarget[]
             {
-                new DropTarget("JotunWarrior", MobDropChance),
-                new DropTarget("JotunWarriorDualWield", MobDropChance),
-                new DropTarget("JotunWitch", MobDropChance),
-                new DropTarget("FrozenKing_p3", BossDropChance)
+                new DropTarget(GamePrefabs.JotunWarrior, MobDropChance),
+                new DropTarget(GamePrefabs.JotunWarriorDualWield, MobDropChance),
+                new DropTarget(GamePrefabs.JotunWitch, MobDropChance),
+                new DropTarget(GamePrefabs.FrozenKingFinalPhase, BossDropChance)
             }
         };
 
