@@ -24,6 +24,8 @@ public abstract class Host : IDisposable
         Directory.SetCurrentDirectory(_folder);
         Console.SetOut(_log);
         SystemInfo.graphicsDeviceType = GraphicsDeviceType.Vulkan;
+        BackpackSway.EnableSway = true;
+        BackpackCapeCloth.EnableCapeCloth = true;
         typeof(EffectQualities).GetField("_registered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
     }
 
@@ -32,10 +34,11 @@ public abstract class Host : IDisposable
     protected string ConfigPath(string guid) => Path.Combine(_folder, "BepInEx", "config", guid + ".cfg");
 
     // As BepInEx's chain loader: one manager object, AdventureBackpacks first, then the plug-in.
-    protected static void Start()
+    protected static void Start(Action beforePlugin = null)
     {
         var manager = new GameObject("BepInEx_Manager");
         manager.AddComponent<AdventureBackpacksPlugin>();
+        beforePlugin?.Invoke();
         manager.AddComponent<Plugin>();
     }
 
@@ -43,7 +46,7 @@ public abstract class Host : IDisposable
     {
         foreach (var root in Resources.FindObjectsOfTypeAll<GameObject>().Where(gameObject => gameObject.transform.parent == null))
             UnityEngine.Object.DestroyImmediate(root);
-        foreach (var bundle in AssetBundle.GetAllLoadedAssetBundles().ToArray()) bundle.Unload(true);
+        foreach (var asset in Resources.FindObjectsOfTypeAll<UnityEngine.Object>()) UnityEngine.Object.DestroyImmediate(asset);
         Console.SetOut(_console);
         Directory.SetCurrentDirectory(Path.GetTempPath());
         Directory.Delete(_folder, true);

@@ -30,6 +30,9 @@ public sealed class StartTests : Host
             .LoadAsset<GameObject>("BackpackMistlands").GetComponent<ItemDrop>().m_itemData.m_shared;
         Assert.Equal("$item_backpack_mistlands", source.m_name);
         Assert.Equal(new[] { new HitData.DamageModPair { m_type = HitData.DamageType.Frost, m_modifier = HitData.DamageModifier.Resistant } }, source.m_damageModifiers);
+        // On a client the blank icon bundle fails each pack's visuals, which is only a warning.
+        Assert.Contains("BackpackAshlands visual assets failed; item registration will continue", Log);
+        Assert.Contains("BackpackDeepNorth visual assets failed; item registration will continue", Log);
         Assert.Contains("Registered BackpackAshlands and BackpackDeepNorth with AdventureBackpacks.", Log);
     }
 }
