@@ -20,14 +20,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute
     {
-        public NetworkCompatibility(CompatibilityLevel enforce, VersionStrictness strictness)
-        {
-            EnforceModOnClients = enforce;
-            EnforceSameVersion = strictness;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        // Enforced by Jotunn when players connect, which the stand-in does not do.
+        public NetworkCompatibility(CompatibilityLevel enforce, VersionStrictness strictness) { }
     }
 }
 

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public enum CullMode { Off, Front, Back }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
@@ -163,7 +163,6 @@ namespace UnityEngine
         public void SetTextureScale(string property, Vector2 scale) { var st = TextureTransform(property); _values[property + "_ST"] = new Vector4(scale.x, scale.y, st.z, st.w); }
         public void SetTextureOffset(string property, Vector2 offset) { var st = TextureTransform(property); _values[property + "_ST"] = new Vector4(st.x, st.y, offset.x, offset.y); }
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
         public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var value) ? value : "";

@@ -204,8 +204,6 @@ namespace UnityEngine
         private readonly List<Transform> _children = new List<Transform>();
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
@@ -241,7 +239,6 @@ namespace UnityEngine
         }
 
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
