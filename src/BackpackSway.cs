@@ -32,7 +32,7 @@ namespace GalriLin
         private bool _pending;
         private Vector3[] _previousPositions = new Vector3[2], _previousVelocities = new Vector3[2], _filteredAccelerations = new Vector3[2];
         private Vector2[] _angles = new Vector2[2], _velocities = new Vector2[2];
-        private bool _sampleReady;
+        private bool _sampleReady, _velocityReady;
         private Quaternion _previousSpineRotation;
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace GalriLin
 
         private void ResetMotion()
         {
-            _sampleReady = false;
+            _sampleReady = _velocityReady = false;
             for (int axis = 0; axis < 2; axis++)
             {
                 _angles[axis] = Vector2.zero; _velocities[axis] = Vector2.zero;
@@ -183,6 +183,8 @@ namespace GalriLin
             for (int axis = 0; axis < 2; axis++)
             {
                 var velocity = (anchors[axis] - _previousPositions[axis]) / deltaTime;
+                // The first velocity after a re-sample has no predecessor, so it feeds no acceleration.
+                if (!_velocityReady) _previousVelocities[axis] = velocity;
                 const float MaximumAcceleration = 12f;
                 var localAcceleration = (velocity - _previousVelocities[axis]) / deltaTime;
                 var swayParentWorld = _spine.rotation * _restRotations[axis];
@@ -213,6 +215,7 @@ namespace GalriLin
                 _previousVelocities[axis] = velocity;
             }
             _previousSpineRotation = _spine.rotation;
+            _velocityReady = true;
         }
 
         /// <summary>

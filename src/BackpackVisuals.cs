@@ -187,11 +187,12 @@ namespace GalriLin
                 // the texture bundle is unloaded with its assets.
                 _textureShader = templates.First(template => template.shader.name == "Standard").shader;
                 // Unload(false) keeps the loaded materials, textures and shaders alive for the
-                // cache. The failure path unloads everything, because nothing was cached.
+                // cache. The failure path clears the cache and unloads everything.
                 bundle.Unload(false);
             }
             catch
             {
+                _materialTemplates = null;
                 bundle.Unload(true);
                 throw;
             }

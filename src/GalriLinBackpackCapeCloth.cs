@@ -74,9 +74,8 @@ public sealed class BackpackCapeCloth : MonoBehaviour
         if (_renderer == null) return;
         var current = _renderer.bones.Take(53).ToArray();
         // Keeps the first capture across repeated calls, so bones saved before a change are not
-        // overwritten by the changed skeleton. A new capture replaces it only when it differs from
-        // the built set.
-        if (_pendingBones == null || (_boundBones != null && !current.SequenceEqual(_boundBones)))
+        // overwritten by the changed skeleton.
+        if (_pendingBones == null)
             _pendingBones = current;
     }
 

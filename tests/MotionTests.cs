@@ -181,12 +181,14 @@ public sealed class MotionTests : Host
         Frame.Step(Frame60);
         Assert.Equal(1, magica.ResetCount);
 
-        // Bones captured on disable are put back even after the built skeleton returned.
+        // Bones captured on disable are put back even after the built skeleton returned and then
+        // changed again.
         var captured = rig.Bones.Select(bone => new GameObject(bone.name).transform).ToArray();
         cape.bones = captured;
         cloth.enabled = false;
         cape.bones = rig.Bones;
         cloth.enabled = true;
+        cape.bones = rig.Bones.Reverse().ToArray();
         Assert.True(cloth.NeedsRebind());
         Assert.True(cloth.PrepareMeshChange());
         Assert.Equal(captured, cape.bones);
