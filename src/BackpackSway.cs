@@ -197,8 +197,8 @@ namespace GalriLin
                 // pendulum-like angular push. Dividing by length makes short items react more.
                 var drive = Vector3.Cross(_hangingDirections[axis], -_filteredAccelerations[axis]) / _lengths[axis];
                 var extraExcitation = axis == 0 ? 0.6f : 0.8f;
-                var stiffness = axis == 0 ? 15f : 35f;
-                var damping = axis == 0 ? 3f : 4.5f;
+                var stiffness = axis == 0 ? LanternStiffness : ItemStiffness;
+                var damping = axis == 0 ? LanternDamping : ItemDamping;
                 drive *= (axis == 0 ? LanternDrive : ItemDrive) * 0.85f;
                 var pitch = _angles[axis].x; var pitchVelocity = _velocities[axis].x;
                 var yaw = _angles[axis].y; var yawVelocity = _velocities[axis].y;
