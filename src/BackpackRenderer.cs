@@ -282,10 +282,9 @@ namespace GalriLin
                 throw new InvalidOperationException("Vanilla backpack Custom/Piece shader is unavailable after spawn.");
             }
 
-            var result2 = new Material(shader);
-            result2.name = material.name + "_SingleSided";
-            result2.enableInstancing = false;
-            var destination = result2;
+            var destination = new Material(shader);
+            destination.name = material.name + "_SingleSided";
+            destination.enableInstancing = false;
             // Copies only properties both materials declare, matched by name and by the type the
             // Piece shader gives them.
             for (var index = 0; index < shader.GetPropertyCount(); index++)
@@ -307,9 +306,9 @@ namespace GalriLin
             }
 
             destination.globalIlluminationFlags = material.globalIlluminationFlags;
-            // Queue 2000 is Unity's Geometry queue, which together with the Opaque tag and
-            // back-face culling draws the material as solid and single-sided.
-            destination.renderQueue = 2000;
+            // The Geometry queue, together with the Opaque tag and back-face culling, draws the
+            // material as solid and single-sided.
+            destination.renderQueue = (int)RenderQueue.Geometry;
             destination.SetOverrideTag("RenderType", "Opaque");
             if (destination.HasProperty("_Cull")) destination.SetFloat("_Cull", (float)CullMode.Back);
             if (destination.HasProperty("_TwoSidedNormals")) destination.SetFloat("_TwoSidedNormals", 0f);
@@ -341,7 +340,7 @@ namespace GalriLin
                 }
             }
 
-            return result2;
+            return destination;
         }
 
         private static bool DisplacementFeature(string property)

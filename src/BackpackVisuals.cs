@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
 namespace GalriLin
@@ -341,12 +342,11 @@ namespace GalriLin
                     if (material.HasProperty("_Cutoff")) material.SetFloat("_Cutoff", cutout ? 0.45f : 0f);
                     if (!cutout)
                     {
-                        if (material.HasProperty("_Cull")) material.SetFloat("_Cull", 2f); // Back-face culling by default.
+                        if (material.HasProperty("_Cull")) material.SetFloat("_Cull", (float)CullMode.Back);
                         if (material.HasProperty("_TwoSidedNormals")) material.SetFloat("_TwoSidedNormals", 0f);
                     }
-                    // 2450 is Unity's alpha-test queue and 2000 its geometry queue, to match the
-                    // RenderType tag.
-                    material.renderQueue = cutout ? 2450 : 2000;
+                    // The alpha-test or geometry queue matches the RenderType tag.
+                    material.renderQueue = (int)(cutout ? RenderQueue.AlphaTest : RenderQueue.Geometry);
                     material.SetOverrideTag("RenderType", cutout ? "TransparentCutout" : "Opaque");
                     _logger.LogDebug("Backpack lighting " + sourceMaterial.name + " shader=" + material.shader.name + " metallic=" + (material.HasProperty("_Metallic") ? material.GetFloat("_Metallic").ToString() : "absent") + " smoothness=" + (material.HasProperty("_Glossiness") ? material.GetFloat("_Glossiness").ToString() : "absent"));
                     updated[index] = material;

@@ -11,6 +11,7 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
     public enum CullMode { Off, Front, Back }
+    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450 }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
