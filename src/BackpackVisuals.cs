@@ -277,7 +277,7 @@ namespace GalriLin
         private Material[] ReplaceMaterials(IEnumerable<Renderer> renderers, Material source, Shader standardShader, string childName, string biome)
         {
             LoadTextures();
-            var textureShader = Resources.FindObjectsOfTypeAll<Shader>()
+            var pieceShader = Resources.FindObjectsOfTypeAll<Shader>()
                 .FirstOrDefault(shader => shader.name == "Custom/Piece" && shader.isSupported);
             if (_plainsBundle == null)
             {
@@ -320,7 +320,7 @@ namespace GalriLin
                     // Cutout materials copy the template with its own shader and keywords. Opaque
                     // ones start from the Plains material so they keep its property set, then
                     // switch to Custom/Piece when available, or to Standard.
-                    var material = cutout ? new Material(template) : new Material(plainsMaterial) { shader = textureShader != null ? textureShader : standardShader };
+                    var material = cutout ? new Material(template) : new Material(plainsMaterial) { shader = pieceShader != null ? pieceShader : standardShader };
                     material.name = sourceMaterial.name + "_Gartatix";
                     // Opaque materials take the vanilla metallic value, or stay non-reflective without one.
                     if (!cutout && material.HasProperty("_Metallic"))
