@@ -98,9 +98,9 @@ namespace GalriLin
         const int ArmorPerLevel = 1;
         const float SpeedMod = -0.15f;
 
-        internal static AdventureBackpacks.API.ABAPI.BackpackDefinition BuildDefinition(BackpackSpec spec, GameObject prefab)
+        internal static ABAPI.BackpackDefinition BuildDefinition(BackpackSpec spec, GameObject prefab)
         {
-            var definition = new AdventureBackpacks.API.ABAPI.BackpackDefinition(prefab)
+            var definition = new ABAPI.BackpackDefinition(prefab)
             {
                 ItemName = "$" + spec.NameToken,
                 ConfigSection = spec.ConfigSection,
