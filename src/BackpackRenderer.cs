@@ -166,7 +166,7 @@ namespace GalriLin
             }
             else
             {
-                // Also refresh the probe anchor on split-requeued rebinds: a late first-person
+                // Also refresh the probe anchor after a deferred rebind: a late first-person
                 // body rebind can repoint the skin to a different Spine2, and a stale anchor
                 // (and its light/reflection probe) would track the old bone this frame.
                 var skinned = _renderer as SkinnedMeshRenderer;
@@ -202,7 +202,7 @@ namespace GalriLin
             // nothing on the renderer is touched.
             if (_capeCloth != null && !_capeCloth.PrepareMeshChange())
             {
-                _pending = true; // Cloth must rebuild buffers; split requeues to a later frame.
+                _pending = true;
                 return;
             }
 
@@ -253,8 +253,9 @@ namespace GalriLin
             }
 
             _renderer.enabled = true;
-            Refresh(); // rebase+flush buffers against current stance first
-            _capeCloth?.RequestBuild(); // Atlas rebind needs the flushed canonical buffers as source.
+            // The bounds and probe anchor are fitted to the current pose before the cloth rebuilds.
+            Refresh();
+            _capeCloth?.RequestBuild();
         }
 
         private Material SingleSided(Material material)

@@ -54,8 +54,8 @@ public sealed class BackpackCapeCloth : MonoBehaviour
         if (_cloth != null) _cloth.enabled = false;
         if (_building)
         {
-            // Builder reads a dependent skeleton on worker threads. Restore
-            // only the validated skinned bones; MCS rebinding stays async.
+            // The running build still reads the skeleton on worker threads, so only the saved
+            // renderer bones are restored; the cloth is rebuilt after the build completes.
             _renderer.bones = _pendingBones;
             // Returns false so the caller keeps the running cloth. Disposal waits for
             // BuildComplete, and _pendingBones stays set so NeedsRebind keeps reporting.
@@ -296,8 +296,8 @@ internal static class BackpackCapeColliders
             var colliderScale = host.transform.lossyScale;
             if (colliderScale.x <= 0f || colliderScale.y <= 0f || colliderScale.z <= 0f)
                 throw new InvalidOperationException("Pack collider scale must be positive.");
-            // Collider size asserts local scale one in Axis space, while the
-            // spine mesh may carry its cloth-local scale in the parent.
+            // Collider sizes assume a world scale of one on the host, while the spine may carry
+            // a scale from its parents.
             host.transform.localScale = new Vector3(1f / colliderScale.x, 1f / colliderScale.y, 1f / colliderScale.z);
             if ((host.transform.lossyScale - Vector3.one).sqrMagnitude > 1e-4f)
                 throw new InvalidOperationException("Pack collider axes could not be normalized.");
