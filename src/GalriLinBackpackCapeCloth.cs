@@ -72,11 +72,10 @@ public sealed class BackpackCapeCloth : MonoBehaviour
     private void CapturePendingBones()
     {
         if (_renderer == null) return;
-        var current = _renderer.bones.Take(53).ToArray();
         // Keeps the first capture across repeated calls, so bones saved before a change are not
         // overwritten by the changed skeleton.
         if (_pendingBones == null)
-            _pendingBones = current;
+            _pendingBones = _renderer.bones.Take(53).ToArray();
     }
 
     private void OnEnable() => _materialsReady = false;
